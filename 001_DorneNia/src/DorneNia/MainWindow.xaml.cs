@@ -610,7 +610,7 @@ namespace DorneNia
                 return;
             }
             bool ok = await NetworkService.PingAsync(ip, 300);
-            entry.Comm = ok ? CommState.Ok : CommState.Fail;
+            entry.Comm = ok ? CommState.Online : CommState.Offline;
         }
 
         #endregion

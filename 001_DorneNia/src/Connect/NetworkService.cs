@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using DorneNia.Services;
 
 namespace DorneNia.Connect.Services
 {
@@ -138,7 +139,7 @@ namespace DorneNia.Connect.Services
             var r = ProcessRunner.Run("netsh.exe",
                 "interface ipv4 set address name=" + ProcessRunner.Quote(adapter) +
                 " source=static address=" + ip + " mask=" + mask + " gateway=" + gw, 60000);
-            if (!r.Ok) return "IP 주소를 적용하지 못했습니다.\n" + r.Output;
+            if (!r.Success) return "IP 주소를 적용하지 못했습니다.\n" + r.Output;
 
             if (!string.IsNullOrWhiteSpace(dns1))
             {
@@ -146,14 +147,14 @@ namespace DorneNia.Connect.Services
                 r = ProcessRunner.Run("netsh.exe",
                     "interface ipv4 set dnsservers name=" + ProcessRunner.Quote(adapter) +
                     " source=static address=" + dns1.Trim() + " register=primary validate=no", 60000);
-                if (!r.Ok) return "IP 주소는 적용했지만 기본 DNS를 적용하지 못했습니다.\n" + r.Output;
+                if (!r.Success) return "IP 주소는 적용했지만 기본 DNS를 적용하지 못했습니다.\n" + r.Output;
                 if (!string.IsNullOrWhiteSpace(dns2))
                 {
                     if (!IsValidIPv4(dns2)) return "IP 주소와 기본 DNS는 적용했지만 보조 DNS 주소가 올바르지 않습니다: " + dns2;
                     r = ProcessRunner.Run("netsh.exe",
                         "interface ipv4 add dnsservers name=" + ProcessRunner.Quote(adapter) +
                         " address=" + dns2.Trim() + " index=2 validate=no", 60000);
-                    if (!r.Ok) return "IP 주소와 기본 DNS는 적용했지만 보조 DNS를 적용하지 못했습니다.\n" + r.Output;
+                    if (!r.Success) return "IP 주소와 기본 DNS는 적용했지만 보조 DNS를 적용하지 못했습니다.\n" + r.Output;
                 }
             }
             return null;
@@ -191,7 +192,7 @@ namespace DorneNia.Connect.Services
                 var r = ProcessRunner.Run("netsh.exe",
                     "interface ipv4 set address name=" + ProcessRunner.Quote(adapter.Name) +
                     " source=static address=" + cfg.Ip + " mask=" + cfg.Mask + " gateway=" + gw, 60000);
-                if (!r.Ok) return "IP 주소를 되돌리지 못했습니다.\n" + r.Output;
+                if (!r.Success) return "IP 주소를 되돌리지 못했습니다.\n" + r.Output;
             }
 
             // 2) DNS.
@@ -203,7 +204,7 @@ namespace DorneNia.Connect.Services
             if (now != null && now.IpDhcp) return null;  // 이미 자동이면 그대로 둔다.
             var r = ProcessRunner.Run("netsh.exe",
                 "interface ipv4 set address name=" + ProcessRunner.Quote(adapter) + " source=dhcp", 60000);
-            if (!r.Ok) return "IP 주소를 자동으로 바꾸지 못했습니다.\n" + r.Output;
+            if (!r.Success) return "IP 주소를 자동으로 바꾸지 못했습니다.\n" + r.Output;
             return null;
         }
 
@@ -215,7 +216,7 @@ namespace DorneNia.Connect.Services
             {
                 if (now != null && now.DnsDhcp && now.IpDhcp) return null;
                 var r = ProcessRunner.Run("netsh.exe", "interface ipv4 set dnsservers name=" + q + " source=dhcp", 60000);
-                if (!r.Ok) return "IP 주소는 바꿨지만 DNS를 자동으로 바꾸지 못했습니다.\n" + r.Output;
+                if (!r.Success) return "IP 주소는 바꿨지만 DNS를 자동으로 바꾸지 못했습니다.\n" + r.Output;
                 return null;
             }
 
@@ -225,20 +226,20 @@ namespace DorneNia.Connect.Services
                 // 원래 DNS가 없던 상태로 되돌린다.
                 var r0 = ProcessRunner.Run("netsh.exe",
                     "interface ipv4 set dnsservers name=" + q + " source=static address=none validate=no", 60000);
-                if (!r0.Ok) return "IP 주소는 바꿨지만 DNS를 되돌리지 못했습니다.\n" + r0.Output;
+                if (!r0.Success) return "IP 주소는 바꿨지만 DNS를 되돌리지 못했습니다.\n" + r0.Output;
                 return null;
             }
 
             var r1 = ProcessRunner.Run("netsh.exe",
                 "interface ipv4 set dnsservers name=" + q + " source=static address=" + servers[0] +
                 " register=primary validate=no", 60000);
-            if (!r1.Ok) return "IP 주소는 바꿨지만 DNS를 되돌리지 못했습니다.\n" + r1.Output;
+            if (!r1.Success) return "IP 주소는 바꿨지만 DNS를 되돌리지 못했습니다.\n" + r1.Output;
             for (int i = 1; i < servers.Count; i++)
             {
                 var ri = ProcessRunner.Run("netsh.exe",
                     "interface ipv4 add dnsservers name=" + q + " address=" + servers[i] +
                     " index=" + (i + 1) + " validate=no", 60000);
-                if (!ri.Ok) return "IP 주소와 기본 DNS는 바꿨지만 보조 DNS를 되돌리지 못했습니다.\n" + ri.Output;
+                if (!ri.Success) return "IP 주소와 기본 DNS는 바꿨지만 보조 DNS를 되돌리지 못했습니다.\n" + ri.Output;
             }
             return null;
         }

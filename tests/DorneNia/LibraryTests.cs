@@ -32,11 +32,13 @@ namespace PaKit.Tests.DorneNia
             PrinterEntry office = rows[0], science = rows[1], admin = rows[2];
             Assert.Equal("교무실 복합기", office.CleanName);
             Assert.Equal(SourceKind.Folder, office.Kind);
+            Assert.Equal("폴더", office.KindText);
             Assert.Equal(InstallState.Installed, office.State);
             Assert.Equal("교무실", office.Tag);
 
             Assert.Equal("행정실", admin.CleanName);
             Assert.Equal(SourceKind.Zip, admin.Kind);
+            Assert.Equal("ZIP", admin.KindText);
             Assert.Equal("추출됨", admin.Note);
             Assert.Equal("행정", admin.Tag);
             Assert.Equal(InstallState.AddressConflict, admin.State);

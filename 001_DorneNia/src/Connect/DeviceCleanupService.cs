@@ -5,8 +5,8 @@ using DorneNia.Services;
 
 namespace DorneNia.Connect.Services
 {
-    /// <summary>연결 안 된 장치 하나 (LstDevices 의 한 줄).</summary>
-    internal sealed class GhostDevice
+    /// <summary>연결 안 된 장치 하나 (LstDevices 의 한 줄, 화면이 바인딩하므로 public).</summary>
+    public sealed class GhostDevice
     {
         public string Name { get; set; }
         public string Class { get; set; }

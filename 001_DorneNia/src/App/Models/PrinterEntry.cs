@@ -34,6 +34,9 @@ namespace DorneNia.Models
         private CommState _comm = CommState.Unknown;
         public CommState Comm { get { return _comm; } set { if (_comm != value) { _comm = value; Raise("Comm"); Raise("CommText"); Raise("CommBrush"); } } }
 
+        /// <summary>"출력 방식" 칸: 원본이 폴더인지 ZIP 인지.</summary>
+        public string KindText { get { return Kind == SourceKind.Zip ? "ZIP" : "폴더"; } }
+
         public string StateText
         {
             get

@@ -90,14 +90,8 @@ namespace DorneNia.Connect.Services
                 w.Write(":: PA-Kit - PC 세팅 복원 파일 (" + pcName + ")\r\n");
                 w.Write(":: 더블클릭해서 실행하면 관리자 권한을 요청한 뒤, 백업 내용을 보여 주고 Y 를 누르면 되돌립니다.\r\n");
                 w.Write(":: Wi-Fi 비밀번호가 들어 있습니다. 아무에게나 주지 마세요.\r\n\r\n");
-                w.Write("set \"SELF=%~f0\"\r\nnet session >nul 2>&1\r\nif errorlevel 1 (\r\n");
-                w.Write("    echo  관리자 권한으로 다시 실행합니다...\r\n");
-                w.Write("    powershell -NoProfile -Command \"Start-Process -FilePath $env:SELF -Verb RunAs\"\r\n");
-                w.Write("    exit /b\r\n)\r\n\r\ntitle PC 세팅 복원\r\n");
-                w.Write(CmdBuilderService.Bootstrap + "\r\n");
-                w.Write("set \"RC=%errorlevel%\"\r\necho.\r\npause\r\nexit /b %RC%\r\n\r\n");
-                foreach (string line in BuildScript(pcName, adapters, wifi).Split('\n'))
-                    w.Write(line.Length == 0 ? "::PS\r\n" : "::PS " + line + "\r\n");
+                CmdBuilderService.WriteLauncher(w, "PC 세팅 복원");
+                CmdBuilderService.WriteScriptLines(w, BuildScript(pcName, adapters, wifi));
             }
             FileOps.SafeDeleteFile(path);
             File.Move(tmp, path);

@@ -80,7 +80,7 @@ namespace DorneNia.Services
             }
         }
 
-        private static bool TryReadZipInfo(string zipPath, out string text)
+        internal static bool TryReadZipInfo(string zipPath, out string text)
         {
             text = null;
             try

@@ -300,6 +300,37 @@ namespace DorneNia.Services
 
         // ── 파일에 쓰기
 
+        // 관리자 권한을 확인해(아니면 관리자로 다시 실행) ::PS 줄을 실행하고 그 결과 코드로 끝내는 부분.
+        // PC 세팅 백업의 복원 CMD 도 같은 방식으로 쓴다.
+        internal static void WriteLauncher(TextWriter w, string title)
+        {
+            // 이미 관리자로 다시 실행된 경우에는 아무 요청 없이 바로 진행합니다.
+            w.Write("set \"SELF=%~f0\"\r\n");
+            w.Write("net session >nul 2>&1\r\n");
+            w.Write("if errorlevel 1 (\r\n");
+            w.Write("    echo  관리자 권한으로 다시 실행합니다...\r\n");
+            w.Write("    powershell -NoProfile -Command \"Start-Process -FilePath $env:SELF -Verb RunAs\"\r\n");
+            w.Write("    exit /b\r\n");
+            w.Write(")\r\n");
+            w.Write("\r\n");
+            w.Write("title " + title + "\r\n");
+
+            w.Write(Bootstrap + "\r\n");
+            w.Write("set \"RC=%errorlevel%\"\r\n");
+            w.Write("echo.\r\n");
+
+            w.Write("pause\r\n");
+            w.Write("exit /b %RC%\r\n");
+            w.Write("\r\n");
+        }
+
+        // 스크립트를 한 줄씩 ::PS 뒤에 씁니다 (빈 줄은 ::PS 만).
+        internal static void WriteScriptLines(TextWriter w, string script)
+        {
+            foreach (string line in script.Replace("\r\n", "\n").Split('\n'))
+                w.Write(line.Length == 0 ? "::PS\r\n" : "::PS " + line + "\r\n");
+        }
+
         private static void WriteCmd(string path, string script, InstallPackage package)
         {
             using (StreamWriter w = new StreamWriter(path, false, Cp949Strict()))
@@ -317,29 +348,10 @@ namespace DorneNia.Services
                 w.Write(":: 아래쪽 ::PS 줄은 설치 스크립트, ::Z 줄은 드라이버 압축 파일입니다.\r\n");
                 w.Write("\r\n");
 
-                // 이미 관리자로 다시 실행된 경우에는 아무 요청 없이 바로 진행합니다.
-                w.Write("set \"SELF=%~f0\"\r\n");
-                w.Write("net session >nul 2>&1\r\n");
-                w.Write("if errorlevel 1 (\r\n");
-                w.Write("    echo  관리자 권한으로 다시 실행합니다...\r\n");
-                w.Write("    powershell -NoProfile -Command \"Start-Process -FilePath $env:SELF -Verb RunAs\"\r\n");
-                w.Write("    exit /b\r\n");
-                w.Write(")\r\n");
-                w.Write("\r\n");
-                w.Write("title 프린터 설치\r\n");
-
-                w.Write("powershell -NoProfile -ExecutionPolicy Bypass -Command \"$L=[IO.File]::ReadAllLines($env:SELF,[Text.Encoding]::GetEncoding(949));$c=foreach($x in $L){if($x.StartsWith('::PS ')){$x.Substring(5)}elseif($x -eq '::PS'){''}};& ([scriptblock]::Create(($c -join [char]10)))\"\r\n");
-                w.Write("set \"RC=%errorlevel%\"\r\n");
-                w.Write("echo.\r\n");
-
-                w.Write("pause\r\n");
-                w.Write("exit /b %RC%\r\n");
-                w.Write("\r\n");
+                WriteLauncher(w, "프린터 설치");
 
                 // ── 설치 스크립트: 한 줄씩 ::PS 뒤에 씁니다.
-                string head = CmdDriverReader + script;
-                foreach (string line in head.Replace("\r\n", "\n").Split('\n'))
-                    w.Write(line.Length == 0 ? "::PS\r\n" : "::PS " + line + "\r\n");
+                WriteScriptLines(w, CmdDriverReader + script);
 
                 // ── 드라이버 ZIP: Base64 로 바꿔 ::Z 줄에 120글자씩 나누어 씁니다.
                 foreach (PackageDriver d in package.Drivers)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using DorneNia.Core;
 using DorneNia.Models;
@@ -103,21 +102,10 @@ namespace DorneNia.Services
         /// <summary>기존 ZIP 의 태그(추출됨 표시는 뺀다). 없으면 빈 문자열.</summary>
         internal static string ExistingTag(string zipPath)
         {
-            try
-            {
-                if (!File.Exists(zipPath)) return "";
-                using (ZipArchive zip = ZipFile.OpenRead(zipPath))
-                {
-                    ZipArchiveEntry e = zip.GetEntry(FileOps.InfoFileName);
-                    if (e == null) return "";
-                    using (var r = new StreamReader(e.Open(), Encoding.UTF8))
-                    {
-                        string[] lines = r.ReadToEnd().Replace("\r", "").Split('\n');
-                        return lines.Length >= 3 ? lines[2].Replace(FileOps.ExtractedMark, "").Trim() : "";
-                    }
-                }
-            }
-            catch { return ""; }
+            string text;
+            if (!File.Exists(zipPath) || !LibraryScanner.TryReadZipInfo(zipPath, out text)) return "";
+            string[] lines = text.Replace("\r", "").Split('\n');
+            return lines.Length >= 3 ? lines[2].Replace(FileOps.ExtractedMark, "").Trim() : "";
         }
 
         /// <summary>폴더를 ZIP 으로 묶고 info.txt(추출됨 표시)를 넣는다. 다 만든 뒤에 기존 ZIP 을 바꾼다. 건너뛴 파일 수를 돌려준다.</summary>

@@ -126,6 +126,7 @@ namespace DorneNia.Connect.Services
         }
 
         // 보여 주기 → Y 확인 → PC 이름(재부팅 후) → 랜카드마다 IP·DNS → Wi-Fi 프로필(키 포함). 실패는 모아서 마지막에 보여 준다.
+        // 이미 자동 IP 인 랜카드는 netsh 가 실패로 답하므로 그대로 두고 DNS 로 넘어간다 (NetworkService.ApplyConfig 와 같음).
         private const string Body =
             "Write-Host ''\n" +
             "Write-Host '  ================================================'\n" +
@@ -145,7 +146,11 @@ namespace DorneNia.Connect.Services
             "}\n" +
             "foreach ($a in $adapters) {\n" +
             "  $n = 'name=' + $a.Name\n" +
-            "  if ($a.Dhcp) { $ok = Run-Netsh $a.Name @('interface', 'ipv4', 'set', 'address', $n, 'source=dhcp') }\n" +
+            "  if ($a.Dhcp) {\n" +
+            "    $now = Get-NetIPInterface -InterfaceAlias $a.Name -AddressFamily IPv4 -ErrorAction SilentlyContinue\n" +
+            "    if ($now -and $now.Dhcp -eq 'Enabled') { $ok = $true }\n" +
+            "    else { $ok = Run-Netsh $a.Name @('interface', 'ipv4', 'set', 'address', $n, 'source=dhcp') }\n" +
+            "  }\n" +
             "  else {\n" +
             "    $gw = 'none'; if ($a.Gateway) { $gw = $a.Gateway }\n" +
             "    $ok = Run-Netsh $a.Name @('interface', 'ipv4', 'set', 'address', $n, 'source=static', ('address=' + $a.Ip), ('mask=' + $a.Mask), ('gateway=' + $gw))\n" +

@@ -482,6 +482,7 @@ namespace DorneNia
         {
             switch (path)
             {
+                case "Kind": return r => r.KindText;
                 case "Address": return r => r.Address ?? "";
                 case "Driver": return r => r.Driver ?? "";
                 case "StateText": return r => r.StateText;

@@ -188,6 +188,7 @@ namespace DorneNia.Services
             string dir = Path.GetDirectoryName(exe);
             string newFile = Path.Combine(dir, Path.GetFileNameWithoutExtension(exe) + ".new.exe");
             string oldFile = Path.Combine(dir, OldExeName());
+            bool verified = false;
 
             Mouse.OverrideCursor = Cursors.Wait;
             try
@@ -215,6 +216,7 @@ namespace DorneNia.Services
                 {
                     throw new InvalidDataException("받은 파일의 확인값(SHA-256)이 맞지 않습니다. 파일이 깨졌을 수 있습니다.");
                 }
+                verified = true;
 
                 // 실행 중인 exe 자신은 지울 수 없지만 이름은 바꿀 수 있다 — 예전 파일로 비켜 두고 새 파일을 그 자리에 놓는다.
                 TryDelete(oldFile);
@@ -239,7 +241,12 @@ namespace DorneNia.Services
             {
                 Mouse.OverrideCursor = null;
                 Logger.Error("업데이트 실패", ex);
-                bool keptNew = File.Exists(newFile);
+                // 크기·확인값을 통과하지 못한(덜 받았거나 깨진) 파일은 남기지 않는다.
+                if (!verified)
+                {
+                    TryDelete(newFile);
+                }
+                bool keptNew = verified && File.Exists(newFile);
                 if (Dialogs.Confirm("업데이트하지 못했습니다",
                         "원인: " + ex.Message + "\n\n지금 쓰던 버전은 그대로입니다."
                         + (keptNew ? "\n받아 둔 새 파일: " + Path.GetFileName(newFile) + " (프로그램을 닫고 원래 파일과 바꿔도 됩니다)" : "")

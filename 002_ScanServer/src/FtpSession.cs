@@ -477,11 +477,9 @@ namespace LormeLio
         private async Task ListAsync(string arg, bool namesOnly, CancellationToken ct)
         {
             string target = "";
-            {
-                foreach (string tk in (arg ?? "").Split(' '))
-                    if (tk.Length > 0 && !tk.StartsWith("-", StringComparison.Ordinal))
-                        target = target.Length == 0 ? tk : target + " " + tk;
-            }
+            foreach (string tk in (arg ?? "").Split(' '))
+                if (tk.Length > 0 && !tk.StartsWith("-", StringComparison.Ordinal))
+                    target = target.Length == 0 ? tk : target + " " + tk;
             string vp, phys;
             if (!Resolve(target, out vp, out phys) || (!Directory.Exists(phys) && !File.Exists(phys)))
             {
@@ -863,7 +861,7 @@ namespace LormeLio
                     _readPos = 0;
                 }
                 byte b = _readBuf[_readPos++];
-                if (b == (byte)'\n')
+                if (b == '\n')
                     break;
                 if (b == 0xFF)          // Telnet IAC 바이트는 버린다
                     continue;

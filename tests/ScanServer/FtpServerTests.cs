@@ -44,7 +44,7 @@ namespace PaKit.Tests.ScanServer
             return c;
         }
 
-        private string File(string name) { return Path.Combine(_root, name); }
+        private string InRoot(string name) { return Path.Combine(_root, name); }
 
         private static byte[] Bytes(string s) { return Encoding.UTF8.GetBytes(s); }
 
@@ -112,21 +112,21 @@ namespace PaKit.Tests.ScanServer
                 Assert.StartsWith("350", c.Send("REST 4"));
                 c.Upload("STOR rest.pdf", Bytes("abc"), c.Passive(false));
 
-                Assert.Equal("pasv+more", System.IO.File.ReadAllText(File("pasv.pdf")));
-                Assert.Equal("epsv", System.IO.File.ReadAllText(File("epsv.pdf")));
-                Assert.Equal("port", System.IO.File.ReadAllText(File("port.pdf")));
-                Assert.Equal("eprt", System.IO.File.ReadAllText(File("eprt.pdf")));
-                Assert.Equal("unique", System.IO.File.ReadAllText(File(unique)));
-                Assert.Equal("0123abc", System.IO.File.ReadAllText(File("rest.pdf")));
+                Assert.Equal("pasv+more", File.ReadAllText(InRoot("pasv.pdf")));
+                Assert.Equal("epsv", File.ReadAllText(InRoot("epsv.pdf")));
+                Assert.Equal("port", File.ReadAllText(InRoot("port.pdf")));
+                Assert.Equal("eprt", File.ReadAllText(InRoot("eprt.pdf")));
+                Assert.Equal("unique", File.ReadAllText(InRoot(unique)));
+                Assert.Equal("0123abc", File.ReadAllText(InRoot("rest.pdf")));
             }
         }
 
         [Fact]
         public void Files_are_listed_and_downloaded()
         {
-            Directory.CreateDirectory(File("sub"));
-            System.IO.File.WriteAllText(File("a.pdf"), "hello scan");
-            System.IO.File.SetLastWriteTimeUtc(File("a.pdf"), new DateTime(2024, 3, 5, 6, 7, 8, DateTimeKind.Utc));
+            Directory.CreateDirectory(InRoot("sub"));
+            File.WriteAllText(InRoot("a.pdf"), "hello scan");
+            File.SetLastWriteTimeUtc(InRoot("a.pdf"), new DateTime(2024, 3, 5, 6, 7, 8, DateTimeKind.Utc));
             using (var c = Connect())
             {
                 string reply;
@@ -153,8 +153,8 @@ namespace PaKit.Tests.ScanServer
         [Fact]
         public void Files_and_folders_are_managed_inside_the_root_only()
         {
-            System.IO.File.WriteAllText(File("old.pdf"), "x");
-            System.IO.File.WriteAllText(Path.Combine(_dir, "outside.txt"), "secret");
+            File.WriteAllText(InRoot("old.pdf"), "x");
+            File.WriteAllText(Path.Combine(_dir, "outside.txt"), "secret");
             using (var c = Connect())
             {
                 Assert.StartsWith("257", c.Send("MKD 2024"));
@@ -163,17 +163,17 @@ namespace PaKit.Tests.ScanServer
                 Assert.StartsWith("250", c.Send("CDUP"));
                 Assert.StartsWith("350", c.Send("RNFR old.pdf"));
                 Assert.StartsWith("250", c.Send("RNTO 2024/new.pdf"));
-                Assert.True(System.IO.File.Exists(Path.Combine(File("2024"), "new.pdf")));
+                Assert.True(File.Exists(Path.Combine(InRoot("2024"), "new.pdf")));
                 Assert.StartsWith("550", c.Send("RMD 2024"));          // 비어 있지 않다
                 Assert.StartsWith("250", c.Send("DELE /2024/new.pdf"));
                 Assert.StartsWith("250", c.Send("RMD 2024"));
-                Assert.False(Directory.Exists(File("2024")));
+                Assert.False(Directory.Exists(InRoot("2024")));
                 Assert.StartsWith("503", c.Send("RNTO x.pdf"));
 
                 // 루트 밖으로 올라가도 루트에 머문다.
                 Assert.StartsWith("550", c.Send("RETR ../outside.txt"));
                 Assert.StartsWith("550", c.Send("DELE ../../outside.txt"));
-                Assert.True(System.IO.File.Exists(Path.Combine(_dir, "outside.txt")));
+                Assert.True(File.Exists(Path.Combine(_dir, "outside.txt")));
                 // 예약된 장치 이름은 거부한다.
                 Assert.StartsWith("553", c.Send("STOR CON"));
                 Assert.StartsWith("550", c.Send("MKD LPT1.txt"));
@@ -189,21 +189,21 @@ namespace PaKit.Tests.ScanServer
                 c.Enc = Encoding.GetEncoding(949);
                 c.Upload("STOR 가정통신문.pdf", Bytes("cp949"), c.Passive(false));
             }
-            Assert.Equal("utf8", System.IO.File.ReadAllText(File("스캔_교무실.pdf")));
-            Assert.Equal("cp949", System.IO.File.ReadAllText(File("가정통신문.pdf")));
+            Assert.Equal("utf8", File.ReadAllText(InRoot("스캔_교무실.pdf")));
+            Assert.Equal("cp949", File.ReadAllText(InRoot("가정통신문.pdf")));
         }
 
         [Fact]
         public void The_day_log_gets_session_lines_and_old_logs_are_purged()
         {
             string old = Path.Combine(_logs, "20000101.log");
-            System.IO.File.WriteAllText(old, "old");
-            System.IO.File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
+            File.WriteAllText(old, "old");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
             string recent = Path.Combine(_logs, "recent.log");
-            System.IO.File.WriteAllText(recent, "recent");
+            File.WriteAllText(recent, "recent");
             ServerLog.Init(_logs);
-            Assert.False(System.IO.File.Exists(old));
-            Assert.True(System.IO.File.Exists(recent));
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(recent));
 
             using (var c = Connect())
                 c.Upload("STOR log.pdf", Bytes("x"), c.Passive(false));
@@ -212,7 +212,7 @@ namespace PaKit.Tests.ScanServer
             for (int i = 0; i < 50 && !log.Contains("접속 종료"); i++)
             {
                 System.Threading.Thread.Sleep(100);
-                log = System.IO.File.ReadAllText(today);
+                log = File.ReadAllText(today);
             }
             Assert.Contains("서버 시작: 포트 " + _opt.Port, log);
             Assert.Contains("] 로그인: scanner", log);

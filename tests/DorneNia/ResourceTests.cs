@@ -26,7 +26,7 @@ namespace PaKit.Tests.DorneNia
         public void Every_resource_key_the_windows_look_up_is_defined()
         {
             string src = SourceDir();
-            string[] app = Keys(File.ReadAllText(Path.Combine(src, "DorneNia", "App.xaml")));
+            string[] app = Keys(File.ReadAllText(Path.Combine(src, "App.xaml")));
             var missing = Directory.GetFiles(src, "*.*", SearchOption.AllDirectories)
                 .Where(f => f.EndsWith(".xaml") || f.EndsWith(".cs"))
                 .SelectMany(f =>

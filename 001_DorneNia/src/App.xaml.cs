@@ -51,11 +51,11 @@ namespace DorneNia
                 return;
             }
             Logger.PurgeOld(30);
-            Logger.Info("===== 시작 v0.16.6 (16단계 자동 업데이트) / " + Environment.OSVersion + " =====");
+            Logger.Info("===== 시작 v" + AppInfo.Version + " / " + Environment.OSVersion + " =====");
 
             // 내 앱 중복 실행 방지 (Mutex)
             _mutex = new Mutex(true, "DorneNia_SingleInstance_7C1E5B2A", out bool created);
-            var updated = Array.IndexOf(e.Args, "--updated") >= 0;   // 16단계: 업데이트로 재실행된 경우
+            var updated = Array.IndexOf(e.Args, "--updated") >= 0;   // 업데이트로 재실행된 경우
             if (!created && updated)
             {
                 // 방금 업데이트로 띄워진 새 버전 — 이전(구버전) 프로세스가 끝나길 잠시 기다린다.
@@ -75,12 +75,12 @@ namespace DorneNia
             SettingsService.Load();
             WindowShell.Start();
 
-            // 16단계: 시작 직후 백그라운드로 새 버전 확인(UI 미차단).
+            // 시작 직후 백그라운드로 새 버전 확인(UI 미차단).
             RunStartupUpdateCheck(updated);
         }
 
         /// <summary>
-        /// 16단계: 시작 시 업데이트 흐름.
+        /// 시작 시 업데이트 흐름.
         /// - 방금 업데이트로 띄워졌으면 완료 안내.
         /// - 평소엔 새 버전 자동 확인.
         /// 모든 예외는 삼킨다(시작을 방해하지 않음).

@@ -48,8 +48,8 @@ namespace DorneNia
         {
             InitializeComponent();
             FitToScreen();
-            VersionText.Text = "v0.16.6";
-            Title = "PA-Kit  v0.16.6  ·  프린터 관리";
+            VersionText.Text = "v" + AppInfo.Version;
+            Title = "PA-Kit  v" + AppInfo.Version + "  ·  프린터 관리";
             PcText.Text = "이 컴퓨터: " + System.Environment.MachineName + (SystemCheckService.IsAdministrator() ? "  /  관리자 권한" : "  /  일반 권한 (기능 제한)");
             PrinterGrid.ItemsSource = _rows;
             foreach (DataGridColumn c in PrinterGrid.Columns)

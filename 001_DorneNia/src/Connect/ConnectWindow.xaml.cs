@@ -21,7 +21,7 @@ namespace DorneNia.Connect
         public ConnectWindow()
         {
             InitializeComponent();
-            Title = "PA-Kit  v0.16.6  ·  PC 세팅";
+            Title = "PA-Kit  v" + AppInfo.Version + "  ·  PC 세팅";
             Height = System.Math.Min(Height, System.Windows.SystemParameters.WorkArea.Height - 20);
             Hangul.ApplyTo(this);   // 숫자·영문 입력칸에서 한글 자동 전환
             Loaded += OnLoaded;

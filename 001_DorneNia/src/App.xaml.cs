@@ -55,7 +55,7 @@ namespace DorneNia
 
             // 내 앱 중복 실행 방지 (Mutex)
             _mutex = new Mutex(true, "DorneNia_SingleInstance_7C1E5B2A", out bool created);
-            var updated = Array.IndexOf(e.Args, "--updated") >= 0;   // 업데이트로 재실행된 경우
+            var updated = Array.IndexOf(e.Args, Services.UpdateService.UpdatedArg) >= 0;   // 업데이트로 재실행된 경우
             if (!created && updated)
             {
                 // 방금 업데이트로 띄워진 새 버전 — 이전(구버전) 프로세스가 끝나길 잠시 기다린다.

@@ -210,9 +210,9 @@ namespace DorneNia.Services
                 FileInfo fi = new FileInfo(newFile);
                 if (latest.Size > 0 && fi.Length != latest.Size)
                 {
-                    throw new InvalidDataException("받은 파일 크기가 다릅니다. (받음 " + fi.Length.ToString() + " / 정상 " + latest.Size.ToString() + ")");
+                    throw new InvalidDataException("받은 파일 크기가 다릅니다. (받음 " + fi.Length + " / 정상 " + latest.Size + ")");
                 }
-                if (!string.IsNullOrEmpty(latest.Sha256) && !string.Equals(Sha256Of(newFile), latest.Sha256, System.StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(latest.Sha256) && !string.Equals(Sha256Of(newFile), latest.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidDataException("받은 파일의 확인값(SHA-256)이 맞지 않습니다. 파일이 깨졌을 수 있습니다.");
                 }
@@ -269,11 +269,11 @@ namespace DorneNia.Services
         {
             try
             {
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 using (WebClient wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
-                    Task<byte[]> download = wc.DownloadDataTaskAsync(new Uri(LatestUrl + "?t=" + DateTime.UtcNow.Ticks.ToString()));
+                    Task<byte[]> download = wc.DownloadDataTaskAsync(new Uri(LatestUrl + "?t=" + DateTime.UtcNow.Ticks));
                     Task timeout = Task.Delay(timeoutMs);
                     if (await Task.WhenAny(download, timeout) != download)
                     {

@@ -227,12 +227,12 @@ namespace DorneNia.Ui
             IsExiting = true;
             try
             {
-                if (sender == (object)Connect && Printer != null && !exiting)
+                if (sender == Connect && Printer != null && !exiting)
                 {
                     Printer.SkipCloseConfirm();
                     Printer.Close();
                 }
-                else if (sender == (object)Printer && Connect != null && !exiting)
+                else if (sender == Printer && Connect != null && !exiting)
                 {
                     Connect.Close();
                 }

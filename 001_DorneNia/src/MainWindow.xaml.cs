@@ -428,7 +428,7 @@ namespace DorneNia
             try
             {
                 string ip = await Task.Run(delegate { return NetworkService.GetBestPrimaryIp(); });
-                if (!string.IsNullOrEmpty(ip) && ip != "IP 확인 불가")
+                if (!string.IsNullOrEmpty(ip) && ip != NetworkService.NoIp)
                 {
                     string subnet = System.Text.RegularExpressions.Regex.Replace(ip, @"\.\d+$", "");
                     _searchTimer.Stop();
@@ -1251,7 +1251,7 @@ namespace DorneNia
             {
                 string name = entry.CleanName;
                 string driver = entry.Driver;
-                bool driverUnknown = string.IsNullOrWhiteSpace(driver) || driver.Trim() == "알 수 없음";
+                bool driverUnknown = string.IsNullOrWhiteSpace(driver) || driver.Trim() == PrinterInstallService.UnknownDriver;
                 if (entry.Kind == SourceKind.Zip && driverUnknown)
                 {
                     Dialogs.Error("삭제 불가", "드라이버 모델명 정보가 없습니다.\n프린터 정보 수정에서 드라이버 모델명을 먼저 입력해 주세요.", this);

@@ -87,7 +87,7 @@ namespace DorneNia.Services
                 return "IP 주소가 없습니다. (프린터 정보 수정에서 입력)";
 
             string drv = (driver ?? "").Trim();
-            if (drv == "" || drv == "알 수 없음")
+            if (drv == "" || drv == PrinterInstallService.UnknownDriver)
                 return "드라이버 모델 정보가 없습니다. (프린터 정보 수정에서 입력)";
             return null;
         }
@@ -274,7 +274,7 @@ namespace DorneNia.Services
                 List<ZipArchiveEntry> files = new List<ZipArchiveEntry>();
                 foreach (ZipArchiveEntry e in zip.Entries)
                     if (!e.FullName.EndsWith("/", StringComparison.Ordinal)
-                        && !string.Equals(e.FullName, "info.txt", StringComparison.OrdinalIgnoreCase))
+                        && !string.Equals(e.FullName, FileOps.InfoFileName, StringComparison.OrdinalIgnoreCase))
                         files.Add(e);
                 files.Sort(delegate(ZipArchiveEntry a, ZipArchiveEntry b)
                 {

@@ -45,7 +45,7 @@ namespace DorneNia.Services
 
             foreach (string folder in folders)
             {
-                string info = Path.Combine(folder, "info.txt");
+                string info = Path.Combine(folder, FileOps.InfoFileName);
                 if (!File.Exists(info)) continue;          // info.txt 가 없으면 등록 대상이 아님
 
                 string[] lines;
@@ -74,7 +74,7 @@ namespace DorneNia.Services
 
                 string[] lines = Regex.Split(text, "\r?\n");
                 string ip = lines.Length >= 1 ? Trim(lines[0]) : "0.0.0.0";
-                string driver = lines.Length >= 2 ? Trim(lines[1]) : "알 수 없음";
+                string driver = lines.Length >= 2 ? Trim(lines[1]) : PrinterInstallService.UnknownDriver;
                 string tag = lines.Length >= 3 ? Trim(lines[2]) : "";
                 items.Add(MakeItem(Path.GetFileName(zip), ip, driver, tag, SourceKind.Zip, zip));
             }
@@ -87,7 +87,7 @@ namespace DorneNia.Services
             {
                 using (ZipArchive archive = ZipFile.OpenRead(zipPath))
                 {
-                    ZipArchiveEntry entry = archive.GetEntry("info.txt");
+                    ZipArchiveEntry entry = archive.GetEntry(FileOps.InfoFileName);
                     if (entry == null) return false;
                     using (var reader = new StreamReader(entry.Open(), Encoding.UTF8))
                         text = reader.ReadToEnd();

@@ -106,7 +106,7 @@ namespace DorneNia.Services
                     ExtractZip(entry.SourcePath, tempDir);
 
                     // info.txt 가 없으면 실패로 판정한다.
-                    if (!File.Exists(Path.Combine(tempDir, "info.txt")))
+                    if (!File.Exists(Path.Combine(tempDir, FileOps.InfoFileName)))
                     {
                         return InstallResult.Fail("ZIP 압축 해제에 실패했거나 info.txt가 없습니다.");
                     }

@@ -97,7 +97,7 @@ namespace DorneNia.Services
             {
                 Directory.CreateDirectory(dest);
                 FileOps.CopyDirectory(path, dest);
-                FileOps.WriteTextUtf8Bom(Path.Combine(dest, "info.txt"), DropInfo);
+                FileOps.WriteTextUtf8Bom(Path.Combine(dest, FileOps.InfoFileName), DropInfo);
                 result.Folders++;
             }
             catch (Exception ex)
@@ -124,7 +124,7 @@ namespace DorneNia.Services
             {
                 Directory.CreateDirectory(dest);
                 FileOps.CopyDirectory(src, dest);
-                FileOps.WriteTextUtf8Bom(Path.Combine(dest, "info.txt"), ImportInfo);
+                FileOps.WriteTextUtf8Bom(Path.Combine(dest, FileOps.InfoFileName), ImportInfo);
                 Logger.Info("드라이버 폴더 추가: " + src + " → " + dest);
                 return ImportOutcome.Added;
             }

@@ -314,7 +314,7 @@ namespace DorneNia.Services
         public static string FindOldScanFolder(AppSettings s)
         {
             string target = Norm(s.ScanFolder);
-            foreach (var cand in new[] { RegisteredScanFolder(s), @"C:\School_Scan" })
+            foreach (var cand in new[] { RegisteredScanFolder(s), AppSettings.LegacyScanFolder })
             {
                 if (string.IsNullOrWhiteSpace(cand)) continue;
                 string old = Norm(cand);

@@ -22,7 +22,7 @@ namespace DorneNia.Ui
             TagBox.Text = entry.Tag;
             if (entry.Kind == SourceKind.Folder && _candidates.Count > 0)
             {
-                bool hasD = !string.IsNullOrEmpty(entry.Driver) && entry.Driver != "알 수 없음";
+                bool hasD = !string.IsNullOrEmpty(entry.Driver) && entry.Driver != PrinterInstallService.UnknownDriver;
                 DriverBox.Text = hasD ? entry.Driver : _candidates[0];
                 CandidateButton.Visibility = Visibility.Visible;
             }
@@ -55,7 +55,7 @@ namespace DorneNia.Ui
                 IsZip = _entry.Kind == SourceKind.Zip,
                 OriginalName = _entry.Name,
                 CleanName = _entry.CleanName,
-                HadExtractedMark = (_entry.Note ?? "").IndexOf("추출됨", System.StringComparison.Ordinal) >= 0,
+                HadExtractedMark = (_entry.Note ?? "").IndexOf(FileOps.ExtractedMark, System.StringComparison.Ordinal) >= 0,
                 NewName = NameBox.Text,
                 Ip = IpBox.Text,
                 Driver = DriverBox.Text,

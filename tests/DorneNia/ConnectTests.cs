@@ -15,7 +15,7 @@ namespace PaKit.Tests.DorneNia
     [Collection("Device_Lib")]
     public sealed class ConnectTests : DeviceLibTest
     {
-        private static Preset P(string name, string baseIp)
+        private static Preset MakePreset(string name, string baseIp)
         {
             return new Preset { Name = name, BaseIP = baseIp, Subnet = "255.255.255.0", Gateway = baseIp + "1", Dns = "8.8.8.8", Dns2 = "" };
         }
@@ -27,10 +27,10 @@ namespace PaKit.Tests.DorneNia
             Assert.Empty(store.Names());
             Assert.Equal(AppPaths.ConnectSettingsFile, store.FilePath);
 
-            store.Save(P("교무실", "192.168.0."), null);
-            store.Save(P("행정실", "10.0.1."), null);
-            store.Save(P("과학실", "172.16.0."), null);
-            store.Save(P("교무실 2층", "192.168.2."), "교무실");     // 이름 바꾸기: 자리는 그대로
+            store.Save(MakePreset("교무실", "192.168.0."), null);
+            store.Save(MakePreset("행정실", "10.0.1."), null);
+            store.Save(MakePreset("과학실", "172.16.0."), null);
+            store.Save(MakePreset("교무실 2층", "192.168.2."), "교무실");     // 이름 바꾸기: 자리는 그대로
             store.Delete("과학실");
             store.SaveWifi("School-WiFi", "secret123", false);
 

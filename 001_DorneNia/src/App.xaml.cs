@@ -7,11 +7,6 @@ using DorneNia.Ui;
 
 // 글로벌 셸을 쓰려면 WinForms 와 이름이 겹치는 타입은 별칭으로
 using Application = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Cursors = System.Windows.Input.Cursors;
-using MessageBox = System.Windows.MessageBox;
-using Size = System.Windows.Size;
 
 namespace DorneNia
 {

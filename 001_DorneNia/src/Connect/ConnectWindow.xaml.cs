@@ -23,7 +23,7 @@ namespace DorneNia.Connect
             InitializeComponent();
             Title = "PA-Kit  v" + AppInfo.Version + "  ·  PC 세팅";
             Height = System.Math.Min(Height, System.Windows.SystemParameters.WorkArea.Height - 20);
-            Hangul.ApplyTo(this);   // 숫자·영문 입력칸에서 한글 자동 전환
+            Hangul.ApplyTo(this);   // 한글 낱말이 줄 끝에서 갈라지지 않게
             Loaded += OnLoaded;
             Closing += (s, e) =>
             {

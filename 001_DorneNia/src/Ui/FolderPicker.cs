@@ -1,13 +1,13 @@
 using System;
 using System.Windows;
-using WFB = System.Windows.Forms.FolderBrowserDialog;
+using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 namespace DorneNia.Ui
 {
     internal static class FolderPicker
     {
         public static string Pick(Window owner, string description)
         {
-            using (WFB dlg = new WFB())
+            using (FolderBrowserDialog dlg = new FolderBrowserDialog())
             {
                 dlg.Description = description;
                 dlg.ShowNewFolderButton = false;

@@ -284,7 +284,7 @@ namespace DorneNia.Services
                 byte[] buffer = new byte[81920];
                 foreach (ZipArchiveEntry e in files)
                 {
-                    byte[] name = Encoding.UTF8.GetBytes(e.FullName.ToLowerInvariant() + "|" + e.Length.ToString() + "|");
+                    byte[] name = Encoding.UTF8.GetBytes(e.FullName.ToLowerInvariant() + "|" + e.Length + "|");
                     sha.TransformBlock(name, 0, name.Length, null, 0);
                     using (Stream s = e.Open())
                     {

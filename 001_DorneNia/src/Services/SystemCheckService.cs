@@ -89,7 +89,7 @@ namespace DorneNia.Services
                     {
                         return new SpoolerState(true, "스풀러 정상 작동 중");
                     }
-                    return new SpoolerState(false, "스풀러 오류 발생 - 긴급 복구 필요 (" + st.ToString() + ")");
+                    return new SpoolerState(false, "스풀러 오류 발생 - 긴급 복구 필요 (" + st + ")");
                 }
             }
             catch (Exception e)
@@ -121,7 +121,7 @@ namespace DorneNia.Services
             ProcessResult ps = await PowerShellRunner.RunAsync("Write-Output ('PSVER=' + $PSVersionTable.PSVersion.ToString()); try { $c = @(Get-Printer -ErrorAction Stop).Count; Write-Output ('PRINTERS=' + $c) } catch { Write-Output ('PRINTERS_ERR=' + $_.Exception.Message) }; Write-Output ('KOREAN=' + '한글테스트')", 60000);
             items.AddRange(InterpretPowerShell(ps));
 
-            Logger.Info("시스템 점검 완료: " + items.Count.ToString() + "개 항목");
+            Logger.Info("시스템 점검 완료: " + items.Count + "개 항목");
             return items;
         }
 
@@ -143,7 +143,7 @@ namespace DorneNia.Services
             {
                 Logger.Warn("Device_Lib 읽기 실패: " + e.Message);
             }
-            return new CheckItem("드라이버 보관함", dir + "  /  폴더 " + sub.ToString() + "개, ZIP " + zips.ToString() + "개", CheckLevel.Ok);
+            return new CheckItem("드라이버 보관함", dir + "  /  폴더 " + sub + "개, ZIP " + zips + "개", CheckLevel.Ok);
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace DorneNia.Services
             if (version == null)
             {
                 string shown = !string.IsNullOrEmpty(ps.Error) ? ps.Error : ps.Output;
-                items.Add(new CheckItem("PowerShell", "결과를 읽지 못했습니다 (종료 코드 " + ps.ExitCode.ToString() + "): " + Shorten(shown), CheckLevel.Error));
+                items.Add(new CheckItem("PowerShell", "결과를 읽지 못했습니다 (종료 코드 " + ps.ExitCode + "): " + Shorten(shown), CheckLevel.Error));
                 return items;
             }
 

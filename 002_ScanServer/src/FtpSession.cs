@@ -447,7 +447,15 @@ namespace LormeLio
                         c.Close();
                         return null;
                     }
-                    await connect.ConfigureAwait(false);
+                    try
+                    {
+                        await connect.ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        c.Close();
+                        throw;
+                    }
                     return c;
                 }
             }
@@ -598,7 +606,17 @@ namespace LormeLio
                 return;
             }
 
-            await ReplyAsync(150, unique ? "FILE: " + Path.GetFileName(phys) : "Ok to send data.").ConfigureAwait(false);
+            try
+            {
+                await ReplyAsync(150, unique ? "FILE: " + Path.GetFileName(phys) : "Ok to send data.").ConfigureAwait(false);
+            }
+            catch
+            {
+                fs.Dispose();
+                if (!existed)
+                    TryDelete(phys);
+                throw;
+            }
 
             TcpClient data = await OpenDataAsync(ct).ConfigureAwait(false);
             if (data == null)

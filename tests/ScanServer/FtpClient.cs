@@ -97,6 +97,15 @@ namespace PaKit.Tests.ScanServer
             return ms.ToArray();
         }
 
+        /// <summary>명령을 보내고 응답을 기다리지 않고 연결을 끊는다 (RST).</summary>
+        public void SendAndDrop(string command)
+        {
+            var bytes = Enc.GetBytes(command + "\r\n");
+            _ctl.Write(bytes, 0, bytes.Length);
+            _tcp.Client.LingerState = new LingerOption(true, 0);
+            _tcp.Close();
+        }
+
         public void Dispose()
         {
             try { _tcp.Close(); } catch { }

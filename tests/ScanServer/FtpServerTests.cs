@@ -46,6 +46,19 @@ namespace PaKit.Tests.ScanServer
 
         private string InRoot(string name) { return Path.Combine(_root, name); }
 
+        // 오늘 로그에 text 가 적힐 때까지 (최대 5초) 기다린 뒤 로그 내용을 돌려준다.
+        private string WaitForLog(string text)
+        {
+            string today = Path.Combine(_logs, DateTime.Now.ToString("yyyyMMdd") + ".log");
+            string log = "";
+            for (int i = 0; i < 50 && !log.Contains(text); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                log = File.ReadAllText(today);
+            }
+            return log;
+        }
+
         private static byte[] Bytes(string s) { return Encoding.UTF8.GetBytes(s); }
 
         [Fact]
@@ -119,6 +132,19 @@ namespace PaKit.Tests.ScanServer
                 Assert.Equal("unique", File.ReadAllText(InRoot(unique)));
                 Assert.Equal("0123abc", File.ReadAllText(InRoot("rest.pdf")));
             }
+        }
+
+        [Fact]
+        public void An_upload_dropped_before_its_data_connection_leaves_no_open_file()
+        {
+            using (var c = Connect())
+            {
+                c.Passive(false);
+                c.SendAndDrop("STOR cut.pdf");
+            }
+            // 세션이 끝나면 새로 만든 빈 파일은 닫히고 지워진다.
+            Assert.Contains("통신 오류", WaitForLog("접속 종료"));
+            Assert.False(File.Exists(InRoot("cut.pdf")));
         }
 
         [Fact]
@@ -207,13 +233,7 @@ namespace PaKit.Tests.ScanServer
 
             using (var c = Connect())
                 c.Upload("STOR log.pdf", Bytes("x"), c.Passive(false));
-            string today = Path.Combine(_logs, DateTime.Now.ToString("yyyyMMdd") + ".log");
-            string log = "";
-            for (int i = 0; i < 50 && !log.Contains("접속 종료"); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-                log = File.ReadAllText(today);
-            }
+            string log = WaitForLog("접속 종료");
             Assert.Contains("서버 시작: 포트 " + _opt.Port, log);
             Assert.Contains("] 로그인: scanner", log);
             Assert.Contains("파일 받음: /log.pdf", log);

@@ -98,6 +98,7 @@ namespace DorneNia
             {
                 _spoolerTimer.Stop();
                 _searchTimer.Stop();
+                _elapsedTimer.Stop();
             };
         }
 

@@ -6,6 +6,7 @@ using System.Text;
 using DorneNia.Connect.Services;
 using DorneNia.Core;
 using CmdBuilderService = DorneNia.Services.CmdBuilderService;
+using ProcessRunner = DorneNia.Services.ProcessRunner;
 using UpdateService = DorneNia.Services.UpdateService;
 using Xunit;
 
@@ -72,6 +73,22 @@ namespace PaKit.Tests.DorneNia
             Assert.StartsWith("IP 주소 정보가 올바르지 않습니다", NetworkService.ApplyStaticIp("이더넷", "192.168.0.300", "255.255.255.0", "", "", ""));
             Assert.StartsWith("IP 주소 정보가 올바르지 않습니다", NetworkService.ApplyStaticIp("이더넷", "192.168.0.3", "255.255.0", "", "", ""));
             Assert.StartsWith("게이트웨이 주소가 올바르지 않습니다", NetworkService.ApplyStaticIp("이더넷", "192.168.0.3", "255.255.255.0", "192.168.1", "", ""));
+        }
+
+        [Fact]
+        public void A_static_ip_goes_to_netsh_as_checked_without_outer_spaces()
+        {
+            // netsh.exe 자리에 받은 인자를 적는 스크립트를 둔다.
+            Directory.CreateDirectory(Outside);
+            string netsh = Path.Combine(Outside, "netsh.exe"), args = Path.Combine(Outside, "args.txt");
+            File.WriteAllText(netsh, "#!/bin/sh\necho \"$@\" > '" + args + "'\n");
+            ProcessRunner.Run("chmod", "+x " + netsh);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Outside + Path.PathSeparator + path);
+            try { Assert.Null(NetworkService.ApplyStaticIp("이더넷", " 192.168.0.3", "255.255.255.0 ", "", "", "")); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+            Assert.Equal("interface ipv4 set address name=이더넷 source=static address=192.168.0.3 mask=255.255.255.0 gateway=none",
+                         File.ReadAllText(args).TrimEnd());
         }
 
         [Fact]

@@ -387,7 +387,7 @@ namespace DorneNia.Connect
             if (pw.Length == 0 && !Ask("암호가 비어 있습니다.\n암호 없는(개방형) Wi-Fi로 연결하시겠습니까?", "암호 없음", "연결")) return;
 
             try { if (_store != null) _store.SaveWifi(ssid, pw, ChkRememberPw.IsChecked == true); }
-            catch (System.Exception w) { Status("Wi-Fi 정보를 저장하지 못했습니다: " + w.Message); }
+            catch (System.Exception w) { Error("Wi-Fi 정보를 저장하지 못했습니다: " + w.Message, "저장 실패"); }
 
             SetBusy(true, "[" + ssid + "]에 연결하는 중입니다.", "Wi-Fi 연결");
             string err = await Task.Run(() => WifiService.SaveAndConnect(ssid, pw));

@@ -280,7 +280,7 @@ namespace DorneNia.Services
         {
             ProcessResult r = await PowerShellRunner.RunAsync(
                 "$g = @(Get-Printer -ErrorAction SilentlyContinue | Where-Object { $_.Name -match '(?i)\\(copy \\d+\\)$|\\(복사 \\d+\\)$' })\n" +
-                "foreach ($p in $g) { Remove-Printer -Name $p.Name -ErrorAction SilentlyContinue; Write-Output ('DEL=' + $p.Name) }\n" +
+                "foreach ($p in $g) { try { Remove-Printer -Name $p.Name -ErrorAction Stop; Write-Output ('DEL=' + $p.Name) } catch { } }\n" +
                 "Write-Output 'DONE'",
                 120000);
             if (!r.Started) throw new System.InvalidOperationException("PowerShell 을 실행하지 못했습니다. " + r.Error);

@@ -163,8 +163,9 @@ namespace DorneNia.Services
                 CleanupBabyFtp();
                 if (LegacyServiceExists())
                 {
+                    string legacy = string.Join(", ", ExistingLegacyServices());
                     string err = RemoveLegacyServer();
-                    result.Steps.Add(new ScanStep("예전 이름(" + string.Join(", ", ExistingLegacyServices()) + ") 스캔 서버 정리", err == null, err));
+                    result.Steps.Add(new ScanStep("예전 이름(" + legacy + ") 스캔 서버 정리", err == null, err));
                 }
                 ProcessRunner.Run("sc.exe", "stop ftpsvc", 30000);
                 ProcessRunner.Run("sc.exe", "config ftpsvc start= disabled", 30000);

@@ -142,6 +142,7 @@ namespace DorneNia.Services
             catch (Exception e)
             {
                 Logger.Warn("Device_Lib 읽기 실패: " + e.Message);
+                return new CheckItem("드라이버 보관함", dir + "  /  읽지 못했습니다: " + e.Message, CheckLevel.Error);
             }
             return new CheckItem("드라이버 보관함", dir + "  /  폴더 " + sub + "개, ZIP " + zips + "개", CheckLevel.Ok);
         }

@@ -76,7 +76,7 @@ namespace DorneNia.Ui
                 SaveButton.IsEnabled = true; SaveButton.Content = "저장";
             }
         }
-        private void CancelButton_Click(object sender, RoutedEventArgs e) { DialogResult = false; }
+        private void CancelButton_Click(object sender, RoutedEventArgs e) { if (SaveButton.IsEnabled) DialogResult = false; }
         private void Window_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Escape && SaveButton.IsEnabled) DialogResult = false; }
         private void Card_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { try { DragMove(); } catch (System.InvalidOperationException) { } }
     }

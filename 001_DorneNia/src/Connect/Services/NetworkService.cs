@@ -138,7 +138,7 @@ namespace DorneNia.Connect.Services
             if (gw != "none" && !IsValidIPv4(gw)) return "게이트웨이 주소가 올바르지 않습니다: " + gw;
             var r = ProcessRunner.Run("netsh.exe",
                 "interface ipv4 set address name=" + ProcessRunner.Quote(adapter) +
-                " source=static address=" + ip + " mask=" + mask + " gateway=" + gw, 60000);
+                " source=static address=" + ip.Trim() + " mask=" + mask.Trim() + " gateway=" + gw, 60000);
             if (!r.Success) return "IP 주소를 적용하지 못했습니다.\n" + r.Output;
 
             if (!string.IsNullOrWhiteSpace(dns1))

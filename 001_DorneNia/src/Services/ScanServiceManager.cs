@@ -161,11 +161,11 @@ namespace DorneNia.Services
 
                 step("예전 FTP 설정 정리 중");
                 CleanupBabyFtp();
-                if (LegacyServiceExists())
+                List<string> legacy = ExistingLegacyServices();
+                if (legacy.Count > 0)
                 {
-                    string legacy = string.Join(", ", ExistingLegacyServices());
                     string err = RemoveLegacyServer();
-                    result.Steps.Add(new ScanStep("예전 이름(" + legacy + ") 스캔 서버 정리", err == null, err));
+                    result.Steps.Add(new ScanStep("예전 이름(" + string.Join(", ", legacy) + ") 스캔 서버 정리", err == null, err));
                 }
                 ProcessRunner.Run("sc.exe", "stop ftpsvc", 30000);
                 ProcessRunner.Run("sc.exe", "config ftpsvc start= disabled", 30000);
